@@ -165,6 +165,10 @@ namespace ADAMIM
             int k = length / 16384;
             int r = (16384) * k;
             int t = length - r;
+            if (t == 0)
+            {
+                t = 16384;
+            }
             x = t / 128;
             if (t % 128 > 0)
             {

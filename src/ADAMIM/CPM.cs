@@ -140,6 +140,10 @@ internal class CPM
         int tempnumblks = 0;
         int bpdex = 0;
         int lastblock = (int)fileData.Length % 1024;
+        if (lastblock == 0)
+        {
+            lastblock = 1024;
+        }
 
         // assign the file bytes to 
         byte[] buffer = null;
@@ -283,7 +287,6 @@ internal class CPM
                 lastindex += 1;
             }
 
-            if (numdirblk > 1)
             {
                 Entries[filedex] = new CPMDirectoryEntry(cpmbam, filename, (uint)position, blocks, length, lastindex, true);
                 int tempdex = 0;
@@ -408,7 +411,7 @@ internal class CPM
 	/// </summary>
 	/// <param name="block"></param>
 	/// <returns></returns>
-	public int GetBlockAddr(int block, int hilo) {
+	public static int GetBlockAddr(int block, int hilo) {
         int[] hiaddr = new int[] { 0x0a00, 0x0e00, 0x200, 0x600 };
         int[] loaddr = new int[] { 0x000, 0x400, 0x800, 0xc00 };
         int distance = 0;
@@ -586,6 +589,7 @@ internal class CPM
 
                 scratch = new byte[size];
                 // load all allocations into 
+                dereserved = 128;
                 deex = 0;
                 deentry = 0;
                 int ex = 0;

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using com.quamemex.adam;
+using com.quamemex.adam.cpm;
 
 namespace ADAMIM
 {

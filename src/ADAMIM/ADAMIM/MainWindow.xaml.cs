@@ -612,13 +612,11 @@ namespace ADAMIM
 
             try
             {
-                FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-
                 if (localadamheader != null)
                     localadamheader = null;
 
                 localadamheader = new FloppyHeader((uint)info.Length);
-                fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+                FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 localadamDirectoryHeader = localadamheader.LoadAgain(fs, localpartitiontable[currentlocalpartition]);
                 fs.Close();
@@ -1149,7 +1147,7 @@ namespace ADAMIM
                         }
                     }
                     FileStream fs = System.IO.File.OpenWrite(_localadamFile);
-                    localadamfloppy.SaveFile(fs, localadamfloppy.dirsize, localadamddpordsk, localpartitiontable, localpartitiontable[currentlocalpartition]);
+                    localadamfloppy.SaveFile(fs, localadamfloppy.dirsize, localadamddpordsk, localpartitiontable, currentlocalpartition);
                     fs.Close();
                     if (localadamddpordsk < 3)
                         GetLocalAdamFiles(_localadamFile);
@@ -1197,7 +1195,7 @@ namespace ADAMIM
                     }
 
                     FileStream fs = System.IO.File.OpenWrite(_localadamFile);
-                    localadamfloppy.SaveFile(fs, localadamfloppy.dirsize, localadamddpordsk, partitiontable, currentpartition);
+                    localadamfloppy.SaveFile(fs, localadamfloppy.dirsize, localadamddpordsk, localpartitiontable, currentlocalpartition);
                     fs.Close();
                     GetLocalAdamFiles(_localadamFile);
                     System.Media.SystemSounds.Beep.Play();
@@ -1607,7 +1605,7 @@ namespace ADAMIM
                 return;
             }
 
-            if ((_selected == localFiles) && (adampc == 2) && (localadamloaded == 1))
+            if ((_selected == localFiles) && (adampc == 0) && (localadamloaded == 1))
             {
                 if (MessageBox.Show(this, "Are you sure you want to delete this file?", "Confirm Delete", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
@@ -1620,7 +1618,7 @@ namespace ADAMIM
                             fs.Close();
                         }
                     }
-                    if (adamddpordsk == 3)
+                    if (localadamddpordsk == 3)
                         GetLocalIMGFile(_localadamFile);
                     else
                         GetLocalAdamFiles(_localadamFile);
@@ -1819,7 +1817,7 @@ namespace ADAMIM
                     localadamfloppy = localadamfloppy.Crunch(_localadamFile, localadamddpordsk, localpartitiontable[currentlocalpartition]);
 
                     FileStream fs = System.IO.File.OpenWrite(_localadamFile);
-                    localadamfloppy.SaveFile(fs, localadamfloppy.dirsize, localadamddpordsk, partitiontable, currentpartition);
+                    localadamfloppy.SaveFile(fs, localadamfloppy.dirsize, localadamddpordsk, localpartitiontable, currentlocalpartition);
                     fs.Close();
                     if (localadamddpordsk == 3)
                         GetLocalIMGFile(_localadamFile);
@@ -2020,7 +2018,7 @@ namespace ADAMIM
             txtWARNING2.Text = "";
 
             string message = System.IO.File.ReadAllText("./textfile.txt");
-            About dlg = new com.quamemex.adamim.About();
+            About dlg = new About();
             dlg.Message = message;
 
             dlg.ShowDialog();
@@ -2171,7 +2169,7 @@ namespace ADAMIM
                         currentgarprot = 0x00;
 
                     // reset Volume Name
-                    byte[] cpb = Encoding.ASCII.GetBytes(newvolumename);
+                    byte[] cpb = Encoding.ASCII.GetBytes(newvolumename + (char)3);
                     for (int i = 0; i < cpb.Length; i++)
                     {
                         dh.VOL_NAME[i] = cpb[i];

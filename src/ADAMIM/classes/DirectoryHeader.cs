@@ -15,10 +15,10 @@ namespace ADAMIM
         public DirectoryHeader(string name, int blocks)
         {
             Rename(name);
-            VOL_SIZE[0] = 0xA0;
-            VOL_SIZE[1] = 0x00;
-            VOL_SIZE[2] = 0x00;
-            VOL_SIZE[3] = 0x00;
+            VOL_SIZE[0] = BitConverter.GetBytes(blocks)[0];
+            VOL_SIZE[1] = BitConverter.GetBytes(blocks)[1];
+            VOL_SIZE[2] = BitConverter.GetBytes(blocks)[2];
+            VOL_SIZE[3] = BitConverter.GetBytes(blocks)[3];
             
             DIR_CHECK[0] = 0x55;
             DIR_CHECK[1] = 0xAA;
