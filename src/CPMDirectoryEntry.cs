@@ -291,7 +291,7 @@ namespace ADAMIM
                 {
                     l = 8;
                 }
-                n = newName.Substring(0, l);
+                n = newName.Substring(0, l).PadRight(8, ' ');
                 v = "   ";
             }
 

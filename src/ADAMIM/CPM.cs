@@ -257,6 +257,7 @@ internal class CPM
         {
             Entries[filedex] = new CPMDirectoryEntry(cpmbam,
                 filename, (uint)position, blocks, (int)fileData.Length);
+            numfiles += 1;
             return null;
         }
         else if (blocks < 17)
@@ -286,6 +287,7 @@ internal class CPM
                 filedex = GetNextIndex(filedex);
                 lastindex += 1;
             }
+            numfiles += lastdirblk;
 
             {
                 Entries[filedex] = new CPMDirectoryEntry(cpmbam, filename, (uint)position, blocks, length, lastindex, true);
@@ -646,7 +648,7 @@ internal class CPM
             throw new ArgumentNullException("file");
         }
 
-        int proc = 1, deex = 0;
+        int proc = 1, deex = 0, deleted = 0;
 
         do
         {
@@ -656,6 +658,7 @@ internal class CPM
                     entry.DIR_TYPE2 == Entries[deex].DIR_TYPE2)
                 {
                     Entries[deex].DIR_USER[0] = 0xe5;
+                    deleted++;
                     for (int alloc = 0; alloc < 16; alloc++)
                     {
                         if (Entries[deex].DIR_ALLOCATION[alloc] > 0)
@@ -668,6 +671,7 @@ internal class CPM
             }
             deex += 1;
         } while (proc < numfiles + 1);
+        numfiles -= deleted;
 
         SaveFile(file);
         return entry;

@@ -94,9 +94,19 @@ namespace ADAMIM.Tests
             MemoryStream fs = new MemoryStream();
             cpm.DeleteFile(fs, cpm.Entries[0]);
             Assert.Equal(0, cpm.cpmbam[21]);
+            // The count of live entries that later scans rest on
+            Assert.Equal(0, cpm.numfiles);
 
             cpm = Open(fs.ToArray());
             Assert.Equal(0, cpm.numfiles);
+        }
+
+        [Fact]
+        public void PcToCpmNameWithoutTypeIsSpacePadded()
+        {
+            CPMDirectoryEntry entry = new CPMDirectoryEntry(new byte[32]).Rename("readme");
+
+            Assert.Equal("README  ", Encoding.ASCII.GetString(entry.DIR_NAME));
         }
 
         [Fact]

@@ -94,6 +94,7 @@ namespace ADAMIM.Tests
 
             DirectoryEntry entry = Assert.Single(Listed(floppy));
             Assert.Equal("FILE0A", entry.Name);
+            Assert.Equal(DateTime.Today, entry.Date);
             Assert.Equal(156u, BlocksLeft(floppy));
 
             MemoryStream copyk = new MemoryStream();
@@ -230,6 +231,9 @@ namespace ADAMIM.Tests
             Assert.Equal("AB", floppy.Directory.Header.Name);
             Assert.Equal(150u, floppy.TotalBlocks);
             Assert.Equal(0x26, floppy.Directory.Header.CREATION_DATE[0]);
+
+            // A shorter name leaves nothing of the old one
+            Assert.Equal("A", floppy.Directory.Header.Rename("A").Name);
         }
 
         [Fact]

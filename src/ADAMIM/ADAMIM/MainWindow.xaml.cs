@@ -130,9 +130,7 @@ namespace ADAMIM
 
                 if (ofd.ShowDialog(this) == true)
                 {
-                    _localadamFile = ofd.FileName;
                     GetLocalAdamFiles(ofd.FileName);
-                    localadamloaded = 1;
                     pcloaded = 0;
                 }
             }
@@ -164,8 +162,8 @@ namespace ADAMIM
 
             if (ofd.ShowDialog(this) == true)
             {
-                _adamFile = ofd.FileName;
-                GetAdamFiles(ofd.FileName);
+                if (GetAdamFiles(ofd.FileName) == 1)
+                    _adamFile = ofd.FileName;
             }
         }
 
@@ -782,6 +780,8 @@ namespace ADAMIM
                     }
 
                     localFiles.ItemsSource = _entries;
+                    _localadamFile = filename;
+                    localadamloaded = 1;
                 }
                 catch (Exception ex)
                 {
@@ -844,6 +844,8 @@ namespace ADAMIM
                     }
 
                     localFiles.ItemsSource = _entries;
+                    _localadamFile = filename;
+                    localadamloaded = 1;
                 }
                 catch (Exception ex)
                 {
@@ -905,6 +907,8 @@ namespace ADAMIM
                     }
 
                     localFiles.ItemsSource = _entries;
+                    _localadamFile = filename;
+                    localadamloaded = 1;
                 }
                 catch (Exception ex)
                 {
@@ -969,6 +973,7 @@ namespace ADAMIM
                 localFiles.Items.Clear();
 
                 localadamfloppy = null;
+                localadamloaded = 0;
                 localadamDirectoryHeader = null;
                 localadamheader = null;
                 txtLocalBLOCKSLEFT.Visibility = System.Windows.Visibility.Hidden;
@@ -1310,7 +1315,7 @@ namespace ADAMIM
                 foreach (var item in adamFiles.SelectedItems.Cast<DirectoryEntry>())
                 {
                     filename = CheckFilename(item.Name);
-                    var stream = System.IO.File.OpenWrite(System.IO.Path.Combine(txtLOCALFILES.Text, filename));
+                    var stream = System.IO.File.Create(System.IO.Path.Combine(txtLOCALFILES.Text, filename));
 
                     if (adamddpordsk == 3)
                         adamfloppy.GetIMGPCFile(item.Name, stream, partitiontable[currentpartition]);
@@ -1333,7 +1338,7 @@ namespace ADAMIM
             foreach (var item in adamFiles.SelectedItems.Cast<DirectoryEntry>())
             {
                 filename = CheckFilename(item.Name);
-                var stream = System.IO.File.OpenWrite(System.IO.Path.Combine(txtLOCALFILES.Text, filename));
+                var stream = System.IO.File.Create(System.IO.Path.Combine(txtLOCALFILES.Text, filename));
 
                 DirectoryEntry entry = adamfloppy.GetDskFile(item.Name, stream, copyk);
                 ushort startblock = BitConverter.ToUInt16(entry.DIR_START_BLOCK, 0);
@@ -1363,7 +1368,7 @@ namespace ADAMIM
                 return;
             }
 
-            var stream = System.IO.File.OpenWrite(System.IO.Path.Combine(txtLOCALFILES.Text, filename));
+            var stream = System.IO.File.Create(System.IO.Path.Combine(txtLOCALFILES.Text, filename));
             if (cpmentry.DIR_ALLOCATION[0] > 0)
                 adamCPM.GetFile(cpmentry.Name, cpmentry.Type, stream);
 

@@ -194,7 +194,7 @@ namespace ADAMIM
             get
             {
                 try {
-                    return new DateTime(CREATION_DATE[0], CREATION_DATE[1] + 1, CREATION_DATE[2] + 1);
+                    return new DateTime(2000 + (CREATION_DATE[0] >> 4) * 10 + (CREATION_DATE[0] & 0xF), (CREATION_DATE[1] >> 4) * 10 + (CREATION_DATE[1] & 0xF), (CREATION_DATE[2] >> 4) * 10 + (CREATION_DATE[2] & 0xF));
                 }
                 catch(Exception) {
 

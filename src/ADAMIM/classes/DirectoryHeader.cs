@@ -60,6 +60,7 @@ namespace ADAMIM
                 throw new ArgumentException("Name must be twelve characters or less.");
             }
             
+            Array.Fill(VOL_NAME, (byte)0x20); // Spaces
             int i = 0;
             foreach(byte b in newName.ToCharArray().Select(x => (byte)x)) {
                 VOL_NAME[i++] = b;
