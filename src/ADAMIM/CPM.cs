@@ -25,21 +25,18 @@ internal class CPM
 
         cpmbam[0] = 1;
         cpmbam[1] = 1;
-        blockstotal = 145;
         blockstotal = (int)length / 1024 - 15;
         blocksused = 0;
     }
 
 	public CPM LoadFile(Stream file, int startblock, int numdirentries)
 	{
-        CPM cpm = null;
         byte[] tempDirectory = new byte[32];
 
         // read the file first
         if (file.Length == length)
         {
             file.Read(data, 0, (int)length);
-            cpm = this;
         }
         else
         {
@@ -47,8 +44,7 @@ internal class CPM
         }
 
         // now we fix up the Directory
-        byte[] newdirectory = new byte[dirsize * 1024];
-        newdirectory = ArrangeDirectory(data, dirsize, startblock);
+        byte[] newdirectory = ArrangeDirectory(data, dirsize, startblock);
         Entries = new CPMDirectoryEntry[numdirentries];
         numfiles = 0;
         // now load directory
@@ -75,7 +71,7 @@ internal class CPM
                 }
             }
         }
-		return cpm;
+		return this;
     }
 
     // Save file to .dsk file
@@ -319,25 +315,25 @@ internal class CPM
             if (lastblock > 512)
             {
                 Array.ConstrainedCopy(buffer, dataDex, data,
-                                      ((int)blockpos[bpdex] + 13) * 1024, 512);
+                                      (blockpos[bpdex] + 13) * 1024, 512);
                 dataDex += 512;
-                tempnumblks = GetBlockAddr((int)(blockpos[bpdex] + 13), 2);
+                tempnumblks = GetBlockAddr(blockpos[bpdex] + 13, 2);
                 Array.ConstrainedCopy(buffer, dataDex, data, tempnumblks, lastblock - 512);
             }
             else
             {
                 Array.ConstrainedCopy(buffer, dataDex, data,
-                                      ((int)blockpos[bpdex] + 13) * 1024, lastblock);
+                                      (blockpos[bpdex] + 13) * 1024, lastblock);
             }
         }
         else
         {
             for (int dex = 0; dex < blocks - 1; dex++)
             {
-                numblks = ((int)blockpos[bpdex] + 13) * 1024;
+                numblks = (blockpos[bpdex] + 13) * 1024;
                 Array.ConstrainedCopy(buffer, dataDex, data, numblks, 512);
                 dataDex += 512;
-                numblks = GetBlockAddr((int)blockpos[bpdex] + 13, 2);
+                numblks = GetBlockAddr(blockpos[bpdex] + 13, 2);
                 Array.ConstrainedCopy(buffer, dataDex, data, numblks, 512);
                 dataDex += 512;
                 bpdex += 1;
@@ -346,15 +342,15 @@ internal class CPM
             if (lastblock > 512)
             {
                 Array.ConstrainedCopy(buffer, dataDex, data,
-                                      ((int)blockpos[bpdex] + 13) * 1024, 512);
+                                      (blockpos[bpdex] + 13) * 1024, 512);
                 dataDex += 512;
-                numblks = GetBlockAddr((int)blockpos[bpdex] + 13, 2);
+                numblks = GetBlockAddr(blockpos[bpdex] + 13, 2);
                 Array.ConstrainedCopy(buffer, dataDex, data, numblks, lastblock - 512);
             }
             else
             {
                 Array.ConstrainedCopy(buffer, dataDex, data,
-                                      ((int)blockpos[bpdex] + 13) * 1024, lastblock);
+                                      (blockpos[bpdex] + 13) * 1024, lastblock);
             }
         }
         // increment numfiles
@@ -416,7 +412,6 @@ internal class CPM
 	public static int GetBlockAddr(int block, int hilo) {
         int[] hiaddr = new int[] { 0x0a00, 0x0e00, 0x200, 0x600 };
         int[] loaddr = new int[] { 0x000, 0x400, 0x800, 0xc00 };
-        int distance = 0;
         int tempblk = (block / 4) * 0x1000;
         int arridx = 0;
         int retaddr;

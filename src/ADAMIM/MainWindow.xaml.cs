@@ -407,12 +407,9 @@ namespace ADAMIM
                             return retval;
                         }
 
-                        UInt32 bytesneeded = DIRSIZE[adamdirsize];
-
                         for (int i = 3; i < DIRSIZE[adamdirsize]; i++)
                         {
                             DirectoryEntry direntry = adamfloppy.Directory.Entries[i];
-                            string name = Encoding.Default.GetString(direntry.DIR_NAME);
                             if ((direntry.DIR_ATTRIBUTES & DirectoryAttributes.NotAFile) == DirectoryAttributes.NotAFile)
                             {
 
@@ -523,9 +520,6 @@ namespace ADAMIM
             }
 
             FileInfo info = new FileInfo(filename);
-            int len = filename.Length;
-
-            string Ext = filename.Substring((len - 3), 3).ToUpper();
 
             adamddpordsk = 3;
 
@@ -602,9 +596,6 @@ namespace ADAMIM
             }
 
             FileInfo info = new FileInfo(filename);
-            int len = filename.Length;
-
-            string Ext = filename.Substring((len - 3), 3).ToUpper();
 
             localadamddpordsk = 3;
 
@@ -1360,8 +1351,6 @@ namespace ADAMIM
             CPMDirectoryEntry cpmentry = (CPMDirectoryEntry)adamFiles.SelectedItem;
             filename = CheckFilename(cpmentry.Name + "." + cpmentry.Type);
 
-            Info info = (Info)(localFiles.SelectedItem);
-
             if (cpmentry.DIR_EXTENTLO[0] > 0)
             {
                 txtError.Text = "Please select primary " + filename + " to copy";
@@ -1451,7 +1440,7 @@ namespace ADAMIM
                 long blockstocheck = pcinfo.Length / 1024 + ((pcinfo.Length % 1024) == 0 ? 0 : 1);
                 var close = adamfloppy.Directory.Entries.FirstOrDefault(x => x != null && x.Name != null && x.Name == "BLOCKS LEFT");
 
-                if ((close != null) && (blockstocheck <= (long)(BitConverter.ToUInt16(close.DIR_MAX_LENGTH, 0))))
+                if ((close != null) && (blockstocheck <= BitConverter.ToUInt16(close.DIR_MAX_LENGTH, 0)))
                 {
                     adamfloppy.AddFile(pcinfo.OpenRead(), filename + '\u0003', DirectoryAttributes.UserFile, adamddpordsk);
                 }
@@ -1967,15 +1956,15 @@ namespace ADAMIM
 
 
 
-                        int year_ten = (int)(year / 10) << 4;
+                        int year_ten = year / 10 << 4;
                         int year_one = year % 10;
                         byte yr = (byte)(year_ten | year_one);
 
-                        int month_ten = (int)(month / 10) << 4;
+                        int month_ten = month / 10 << 4;
                         int month_one = month % 10;
                         byte mo = (byte)(month_ten | month_one);
 
-                        int day_ten = (int)(day / 10) << 4;
+                        int day_ten = day / 10 << 4;
                         int day_one = day % 10;
                         byte da = (byte)(day_ten | day_one);
 
@@ -2118,14 +2107,7 @@ namespace ADAMIM
                 // Size
 
 
-                byte[] volsize = new byte[4];
-
-                volsize[0] = dh.VOL_SIZE[0];
-                volsize[1] = dh.VOL_SIZE[1];
-                volsize[2] = dh.VOL_SIZE[2];
-                volsize[3] = dh.VOL_SIZE[3];
-
-                Int32 unsigned32 = BitConverter.ToInt32(volsize, 0);
+                Int32 volumesize = BitConverter.ToInt32(dh.VOL_SIZE, 0);
 
                 //VOLUMEPROT flags
 
@@ -2144,7 +2126,7 @@ namespace ADAMIM
                 VolumeEdit dlg = new VolumeEdit();
 
                 dlg.VolumeName = dh.Name;
-                dlg.VolumeSize = unsigned32.ToString();
+                dlg.VolumeSize = volumesize.ToString();
                 dlg.Warning = "";
 
                 dlg.SYear = currentyear.ToString();
@@ -2190,15 +2172,15 @@ namespace ADAMIM
                     dh.DIR_SIZE = (byte)(currentdirsize | currentgarprot);
 
 
-                    int year_ten = (int)(year / 10) << 4;
+                    int year_ten = year / 10 << 4;
                     int year_one = year % 10;
                     byte yr = (byte)(year_ten | year_one);
 
-                    int month_ten = (int)(month / 10) << 4;
+                    int month_ten = month / 10 << 4;
                     int month_one = month % 10;
                     byte mo = (byte)(month_ten | month_one);
 
-                    int day_ten = (int)(day / 10) << 4;
+                    int day_ten = day / 10 << 4;
                     int day_one = day % 10;
                     byte da = (byte)(day_ten | day_one);
 

@@ -111,7 +111,6 @@ namespace ADAMIM
             else
             {
                 CPM_Disk c = new CPM_Disk(blocksize*1024,bCPMP512);
-                volname = txtName.Text;
 
                 string fname = System.IO.Path.Combine(Path, txtFilename.Text + filetype);
                 if (File.Exists(fname))

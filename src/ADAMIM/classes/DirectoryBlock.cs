@@ -51,13 +51,12 @@ namespace ADAMIM
             Array.ConstrainedCopy(Header.ToArray(), 0, array, 0, 26);
             
             // Convert all directory entries to arrays            
-            int block = 1;
             int entry = 2;
             int i = 26; // Skipping the directory block
             for(int count = 1; count < DirEntryPerSize[dirsize]; ++count) {
                 if(Entries[count] != null) {
                     Array.ConstrainedCopy(Entries[count].ToArray(), 0, array, i, 26);
-                    ++block; ++entry; i += 26;
+                    ++entry; i += 26;
                     if(entry == 40) {
                         // Padding to reach 256
                         i += 10;
