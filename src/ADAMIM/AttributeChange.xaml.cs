@@ -114,49 +114,49 @@ public partial class AttributeChange : Window
     // OK button click event
     private void btnOK_Click(object sender, RoutedEventArgs e)
     {
-        int cpmattr = 0;
+        DirectoryAttributes attributes = 0;
 
         if (chkNOTAFILE.IsChecked == true)
         {
-            cpmattr += 1;
+            attributes |= DirectoryAttributes.NotAFile;
         }
 
         if (chkEXECPROTECT.IsChecked == true)
         {
-            cpmattr += 2;
+            attributes |= DirectoryAttributes.ExecuteProtect;
         }
 
         if (chkFILEDELETED.IsChecked == true)
         {
-            cpmattr += 4;
+            attributes |= DirectoryAttributes.FileDeleted;
         }
 
         if (chkSYSTEMFILE.IsChecked == true)
         {
-            cpmattr += 8;
+            attributes |= DirectoryAttributes.SystemFile;
         }
 
         if (chkUSERFILE.IsChecked == true)
         {
-            cpmattr += 16;
+            attributes |= DirectoryAttributes.UserFile;
         }
 
         if (chkREADPROTECTED.IsChecked == true)
         {
-            cpmattr += 32;
+            attributes |= DirectoryAttributes.ReadProtected;
         }
 
         if (chkWRITEPROTECTED.IsChecked == true)
         {
-            cpmattr += 64;
+            attributes |= DirectoryAttributes.WriteProtected;
         }
 
         if (chkPERMPROTECTED.IsChecked == true)
         {
-            cpmattr += 128;
+            attributes |= DirectoryAttributes.PermanentlyProtected;
         }
 
-        ((MainWindow)Application.Current.MainWindow).txtWindowData.Text = cpmattr.ToString();
+        ((MainWindow)Application.Current.MainWindow).txtWindowData.Text = ((byte)attributes).ToString();
 
         this.DialogResult = true;
         this.Close();

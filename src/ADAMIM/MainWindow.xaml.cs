@@ -292,7 +292,7 @@ namespace ADAMIM
             }
             if (Ext == "DSK")
             {
-                adamddpordsk = 2;
+                adamddpordsk = DSK;
                 labelUSED.Visibility = System.Windows.Visibility.Hidden;
                 txtBLOCKSUSED.Visibility = System.Windows.Visibility.Hidden;
                 lblVOLUMENUM.Visibility = System.Windows.Visibility.Hidden;
@@ -432,7 +432,7 @@ namespace ADAMIM
 
             if (Ext == "DDP")
             {
-                adamddpordsk = 1;
+                adamddpordsk = DDP;
                 labelUSED.Visibility = System.Windows.Visibility.Hidden;
                 txtBLOCKSUSED.Visibility = System.Windows.Visibility.Hidden;
                 lblVOLUMENUM.Visibility = System.Windows.Visibility.Hidden;
@@ -782,7 +782,7 @@ namespace ADAMIM
 
             if (Ext == "DSK")
             {
-                localadamddpordsk = 2;
+                localadamddpordsk = DSK;
                 lblLocalVOLUMENUM.Visibility = System.Windows.Visibility.Hidden;
                 txtLocalVOLUMENUM.Visibility = System.Windows.Visibility.Hidden;
                 btnLocalNEXTVOL.Visibility = System.Windows.Visibility.Hidden;
@@ -845,7 +845,7 @@ namespace ADAMIM
             }
             if (Ext == "DDP")
             {
-                localadamddpordsk = 1;
+                localadamddpordsk = DDP;
                 lblLocalVOLUMENUM.Visibility = System.Windows.Visibility.Hidden;
                 txtLocalVOLUMENUM.Visibility = System.Windows.Visibility.Hidden;
                 btnLocalNEXTVOL.Visibility = System.Windows.Visibility.Hidden;
@@ -2240,9 +2240,9 @@ namespace ADAMIM
 
             if ((_selected == adamFiles) && (adamloaded == 1) && (pcloaded == 1))
             {
-                if (adamddpordsk == 1)
+                if (adamddpordsk == DDP)
                     sourcename = "ADAM DDP";
-                else if (adamddpordsk == 2)
+                else if (adamddpordsk == DSK)
                     sourcename = "ADAM DSK";
                 else
                     sourcename = "ADAM IDE";
@@ -2293,15 +2293,15 @@ namespace ADAMIM
                 int x = 0;
                 maxrange = ((adamfloppy.data.Length / 1024)) - 1;
                 int localmaxrange = ((localadamfloppy.data.Length / 1024)) - 1;
-                if (adamddpordsk == 1)
+                if (adamddpordsk == DDP)
                     sourcename = "ADAM DDP";
-                else if (adamddpordsk == 2)
+                else if (adamddpordsk == DSK)
                     sourcename = "ADAM DSK";
                 else
                     sourcename = "ADAM IDE";
-                if (localadamddpordsk == 1)
+                if (localadamddpordsk == DDP)
                     targetname = "ADAM DDP";
-                else if (localadamddpordsk == 2)
+                else if (localadamddpordsk == DSK)
                     targetname = "ADAM DSK";
                 else
                     targetname = "ADAM IDE";
@@ -2351,14 +2351,14 @@ namespace ADAMIM
                     }
                     byte[] bytes = adamfloppy.BlockCopy(null, adamddpordsk, localadamddpordsk, start, number, targetstart, partitiontable[currentpartition]);
 
-                    if (localadamddpordsk == 1)
+                    if (localadamddpordsk == DDP)
                     {
                         Array.ConstrainedCopy(bytes, 0, localadamfloppy.data, (targetstart * 1024), (number * 1024));
                     }
                     else if (localadamddpordsk == 3)
                         Array.ConstrainedCopy(bytes, 0, localadamfloppy.data, localpartitiontable[currentlocalpartition] - 1024 + ((targetstart) * 1024), (number * 1024));
                     
-                    else if (localadamddpordsk == 2) // DSK
+                    else if (localadamddpordsk == DSK)
                     {
                         x = 0;
     
