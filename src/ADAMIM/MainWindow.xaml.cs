@@ -170,7 +170,7 @@ namespace ADAMIM
         private int GetAdamFiles(string filename)
         {
             UInt32[] DIRSIZE = new UInt32[13] { 0, 38, 78, 117, 117, 117, 117, 117, 117, 117, 117, 117, 117 };
-            byte[] cpm_diskcheck = new byte[4] { 0x55, 0xaa, 0x00, 0xff };
+            byte[] eos_dircheck = new byte[4] { 0x55, 0xaa, 0x00, 0xff };
             Boolean adamcheck = false;
             int retval = 0;
             byte[] inputarray = null;
@@ -315,7 +315,7 @@ namespace ADAMIM
 
                     for (int j = 0; j < 4; j++)
                     {
-                        if (cpm_diskcheck[j] != adamDirectoryHeader.DIR_CHECK[j])
+                        if (eos_dircheck[j] != adamDirectoryHeader.DIR_CHECK[j])
                             adamcheck = true;
                     }
 
@@ -452,7 +452,7 @@ namespace ADAMIM
 
                     for (int j = 0; j < 4; j++)
                     {
-                        if (cpm_diskcheck[j] != adamDirectoryHeader.DIR_CHECK[j])
+                        if (eos_dircheck[j] != adamDirectoryHeader.DIR_CHECK[j])
                             adamcheck = true;
                     }
 
@@ -665,7 +665,7 @@ namespace ADAMIM
         private void GetLocalAdamFiles(string filename)
         {
             UInt32[] DIRSIZE = new UInt32[13] { 0, 38, 78, 117, 117, 117, 117, 117, 117, 117, 117, 117, 117 };
-            byte[] cpm_diskcheck = new byte[4] { 0x55, 0xaa, 0x00, 0xff };
+            byte[] eos_dircheck = new byte[4] { 0x55, 0xaa, 0x00, 0xff };
             Boolean localadamcheck = false;
             byte[] inputarray = null;
             byte[] srccheck = new byte[5] { 0x88, 0x55, 0xaa, 0x00, 0xff };
@@ -797,7 +797,7 @@ namespace ADAMIM
 
                     for (int j = 0; j < 4; j++)
                     {
-                        if (cpm_diskcheck[j] != localadamDirectoryHeader.DIR_CHECK[j])
+                        if (eos_dircheck[j] != localadamDirectoryHeader.DIR_CHECK[j])
                             localadamcheck = true;
                     }
 
@@ -860,7 +860,7 @@ namespace ADAMIM
 
                     for (int j = 0; j < 4; j++)
                     {
-                        if (cpm_diskcheck[j] != localadamDirectoryHeader.DIR_CHECK[j])
+                        if (eos_dircheck[j] != localadamDirectoryHeader.DIR_CHECK[j])
                             localadamcheck = true;
                     }
 
@@ -1861,18 +1861,18 @@ namespace ADAMIM
                     locsused = entry.DIR_USED_LENGTH[0] + entry.DIR_USED_LENGTH[1] * 256;
                     inlastout = entry.DIR_LAST_COUNT[0] + entry.DIR_LAST_COUNT[1] * 256;
                     
-                    int currentyeartwo = ( (entry.CREATION_DATE[0]) >> 4);
-                    int currentnyeartwo = (entry.CREATION_DATE[0] & 0x0f);
-                    currentyear = (byte)((currentyeartwo * 10) + currentnyeartwo);
+                    int currentyear_ten = ( (entry.CREATION_DATE[0]) >> 4);
+                    int currentyear_one = (entry.CREATION_DATE[0] & 0x0f);
+                    currentyear = (byte)((currentyear_ten * 10) + currentyear_one);
 
 
-                    int currentmonthtwo = ((entry.CREATION_DATE[1]) >> 4);
-                    int currentnmonthtwo = (entry.CREATION_DATE[1] & 0x0f);
-                    currentmonth = (byte)((currentmonthtwo * 10) + currentnmonthtwo);
+                    int currentmonth_ten = ((entry.CREATION_DATE[1]) >> 4);
+                    int currentmonth_one = (entry.CREATION_DATE[1] & 0x0f);
+                    currentmonth = (byte)((currentmonth_ten * 10) + currentmonth_one);
 
-                    int currentdaytwo = ((entry.CREATION_DATE[2]) >> 4);
-                    int currentdaytwotwo = (entry.CREATION_DATE[2] & 0x0f);
-                    currentday = (byte)((currentdaytwo * 10) + currentdaytwotwo);
+                    int currentday_ten = ((entry.CREATION_DATE[2]) >> 4);
+                    int currentday_one = (entry.CREATION_DATE[2] & 0x0f);
+                    currentday = (byte)((currentday_ten * 10) + currentday_one);
 
 
                     if ((attr & DirectoryAttributes.NotAFile) == DirectoryAttributes.NotAFile)
@@ -1928,31 +1928,31 @@ namespace ADAMIM
                         entry.DIR_ATTRIBUTES = (DirectoryAttributes)((byte)value);
 
 
-                        byte addra = (byte)(addr & 0x00ff);
-                        byte addrb = (byte)((addr & 0xff00) >> 8);
+                        byte lowbyte = (byte)(addr & 0x00ff);
+                        byte highbyte = (byte)((addr & 0xff00) >> 8);
 
-                        entry.DIR_START_BLOCK[0] = addra;
-                        entry.DIR_START_BLOCK[1] = addrb;
+                        entry.DIR_START_BLOCK[0] = lowbyte;
+                        entry.DIR_START_BLOCK[1] = highbyte;
 
-                        addra = (byte)(len & 0x00ff);
-                        addrb = (byte)((len & 0xff00) >> 8);
+                        lowbyte = (byte)(len & 0x00ff);
+                        highbyte = (byte)((len & 0xff00) >> 8);
 
-                        entry.DIR_MAX_LENGTH[0] = addra;
-                        entry.DIR_MAX_LENGTH[1] = addrb;
-
-
-                        addra = (byte)(locsused & 0x00ff);
-                        addrb = (byte)((locsused & 0xff00) >> 8);
-
-                        entry.DIR_USED_LENGTH[0] = addra;
-                        entry.DIR_USED_LENGTH[1] = addrb;
+                        entry.DIR_MAX_LENGTH[0] = lowbyte;
+                        entry.DIR_MAX_LENGTH[1] = highbyte;
 
 
-                        addra = (byte)(inlastout & 0x00ff);
-                        addrb = (byte)((inlastout & 0xff00) >> 8);
+                        lowbyte = (byte)(locsused & 0x00ff);
+                        highbyte = (byte)((locsused & 0xff00) >> 8);
 
-                        entry.DIR_LAST_COUNT[0] = addra;
-                        entry.DIR_LAST_COUNT[1] = addrb;
+                        entry.DIR_USED_LENGTH[0] = lowbyte;
+                        entry.DIR_USED_LENGTH[1] = highbyte;
+
+
+                        lowbyte = (byte)(inlastout & 0x00ff);
+                        highbyte = (byte)((inlastout & 0xff00) >> 8);
+
+                        entry.DIR_LAST_COUNT[0] = lowbyte;
+                        entry.DIR_LAST_COUNT[1] = highbyte;
 
 
 
@@ -2092,17 +2092,17 @@ namespace ADAMIM
             if (location > 0)
             {
                 //VOLUMEDATE
-                int currentyeartwo = ((dh.CREATION_DATE[0]) >> 4);
-                int currentnyeartwo = (dh.CREATION_DATE[0] & 0x0f);
-                byte currentyear = (byte)((currentyeartwo * 10) + currentnyeartwo);
+                int currentyear_ten = ((dh.CREATION_DATE[0]) >> 4);
+                int currentyear_one = (dh.CREATION_DATE[0] & 0x0f);
+                byte currentyear = (byte)((currentyear_ten * 10) + currentyear_one);
 
-                int currentmonthtwo = ((dh.CREATION_DATE[1]) >> 4);
-                int currentnmonthtwo = (dh.CREATION_DATE[1] & 0x0f);
-                byte currentmonth = (byte)((currentmonthtwo * 10) + currentnmonthtwo);
+                int currentmonth_ten = ((dh.CREATION_DATE[1]) >> 4);
+                int currentmonth_one = (dh.CREATION_DATE[1] & 0x0f);
+                byte currentmonth = (byte)((currentmonth_ten * 10) + currentmonth_one);
 
-                int currentdaytwo = ((dh.CREATION_DATE[2]) >> 4);
-                int currentdaytwotwo = (dh.CREATION_DATE[2] & 0x0f);
-                byte currentday = (byte)((currentdaytwo * 10) + currentdaytwotwo);
+                int currentday_ten = ((dh.CREATION_DATE[2]) >> 4);
+                int currentday_one = (dh.CREATION_DATE[2] & 0x0f);
+                byte currentday = (byte)((currentday_ten * 10) + currentday_one);
 
                 // Size
 
@@ -2156,10 +2156,10 @@ namespace ADAMIM
                         currentgarprot = 0x00;
 
                     // reset Volume Name
-                    byte[] cpb = Encoding.ASCII.GetBytes(newvolumename + (char)3);
-                    for (int i = 0; i < cpb.Length; i++)
+                    byte[] namebytes = Encoding.ASCII.GetBytes(newvolumename + (char)3);
+                    for (int i = 0; i < namebytes.Length; i++)
                     {
-                        dh.VOL_NAME[i] = cpb[i];
+                        dh.VOL_NAME[i] = namebytes[i];
                     }
 
                     //Set Volume Size
