@@ -39,19 +39,19 @@ namespace ADAMIM
 
             int year = (creationDate.Year - 2000) / 10 << 4;
             int remainder = (creationDate.Year - 2000) % 10;
-            byte yyear = (byte)(year | remainder);
+            byte yr = (byte)(year | remainder);
 
             int month = creationDate.Month / 10 << 4;
             remainder = creationDate.Month % 10;
-            byte mmonth = (byte)(month | remainder);
+            byte mo = (byte)(month | remainder);
 
             int day = creationDate.Day / 10 << 4;
             remainder = creationDate.Day % 10;
-            byte dday = (byte)(day | remainder);
+            byte da = (byte)(day | remainder);
 
-            CREATION_DATE[0] = yyear;
-            CREATION_DATE[1] = mmonth;
-            CREATION_DATE[2] = dday;
+            CREATION_DATE[0] = yr;
+            CREATION_DATE[1] = mo;
+            CREATION_DATE[2] = da;
         }
 
         public DirectoryEntry(string name, DirectoryAttributes attributes, uint startBlock, ushort maxLength, ushort usedLength, ushort lastCount)
@@ -206,15 +206,15 @@ namespace ADAMIM
 
         public override string ToString()
         {
-            int yyear = CREATION_DATE[0] >> 4;
-            int year = CREATION_DATE[0] & 0xF;
-            byte yearValue = (byte)((yyear * 10) + (year));
-            int mmonth = CREATION_DATE[1] >> 4;
-            int month = CREATION_DATE[1] & 0xF;
-            byte monthValue = (byte)((mmonth * 10) + (month));
-            int ddday = CREATION_DATE[2] >> 4;
-            int day = CREATION_DATE[2] & 0xF;
-            byte dayValue = (byte)((ddday * 10) + (day));
+            int year_ten = CREATION_DATE[0] >> 4;
+            int year_one = CREATION_DATE[0] & 0xF;
+            byte yearValue = (byte)((year_ten * 10) + (year_one));
+            int month_ten = CREATION_DATE[1] >> 4;
+            int month_one = CREATION_DATE[1] & 0xF;
+            byte monthValue = (byte)((month_ten * 10) + (month_one));
+            int day_ten = CREATION_DATE[2] >> 4;
+            int day_one = CREATION_DATE[2] & 0xF;
+            byte dayValue = (byte)((day_ten * 10) + (day_one));
 
             if((DIR_ATTRIBUTES & DirectoryAttributes.PermanentlyProtected) != DirectoryAttributes.PermanentlyProtected) {
                 if(!string.IsNullOrEmpty(Name)) {
