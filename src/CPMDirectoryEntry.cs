@@ -74,7 +74,7 @@ namespace ADAMIM
                                 {
                                     MessageBox.Show("ERROR start= " + p.ToString(), "INFO",
                                         MessageBoxButton.OK);
-                                    break;
+                                    return;
                                 }
                                 if (start == true)
                                 {
@@ -131,7 +131,7 @@ namespace ADAMIM
                         {
                             MessageBox.Show("ERROR start= " + b.ToString(), "INFO",
                                 MessageBoxButton.OK);
-                            break;
+                            return;
                         }
                         if (start == true)
                         {
@@ -193,7 +193,7 @@ namespace ADAMIM
                         {
                             MessageBox.Show("ERROR start= " + b.ToString(), "INFO",
                                 MessageBoxButton.OK);
-                            break;
+                            return;
                         }
                         if (start == true)
                         {

@@ -482,7 +482,7 @@ internal class CPM
                 Array.ConstrainedCopy(data, (allocation[0] + 13) * 1024, retData, dex, reserved * 128);
             }
         }
-        else
+        else if (blocks > 1)
         {
             /* Copy over other blocks */
             for (int alldex = 0; alldex < blocks - 1; alldex++)

@@ -215,9 +215,10 @@ namespace ADAMIM
                     btnNEXTVOL.Visibility = System.Windows.Visibility.Visible;
                     btnPREVVOL.Visibility = System.Windows.Visibility.Visible;
 
-                    FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    fs.Read(inputarray, 0, (int)info.Length);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        fs.Read(inputarray, 0, (int)info.Length);
+                    }
                     numpartitions = 1;
                     partitiontable[0] = 1024;
                     partitions = ByteArrayRocks.Locate(inputarray, srccheck);
@@ -241,11 +242,12 @@ namespace ADAMIM
                         adamheader = null;
 
                     adamheader = new FloppyHeader((uint)info.Length);
-                    fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    adamDirectoryHeader = adamheader.LoadFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        adamDirectoryHeader = adamheader.LoadFile(fs);
+                    }
 
-                    adamdirsize = (adamDirectoryHeader.DIR_SIZE ^ 128);
+                    adamdirsize = (adamDirectoryHeader.DIR_SIZE & 0x7f);
 
                     if (adamdirsize > 8)
                     {
@@ -261,9 +263,10 @@ namespace ADAMIM
                         adamfloppy = null;
 
                     adamfloppy = new FloppyDisk(((uint)info.Length), (uint)adamdirsize);
-                    fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    adamfloppy.LoadDDPFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        adamfloppy.LoadDDPFile(fs);
+                    }
 
                     _entries = new List<DirectoryEntry>();
                     for (int i = 3; i < DIRSIZE[adamdirsize]; i++)
@@ -309,9 +312,10 @@ namespace ADAMIM
                         adamDirectoryHeader = null;
 
                     adamheader = new FloppyHeader((uint)info.Length);
-                    FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    adamDirectoryHeader = adamheader.LoadFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        adamDirectoryHeader = adamheader.LoadFile(fs);
+                    }
 
                     for (int j = 0; j < 4; j++)
                     {
@@ -335,9 +339,10 @@ namespace ADAMIM
                                 adamCPM = null;
 
                             adamCPM = new CPM((uint)info.Length, 2);
-                            fs = File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                            adamCPM.LoadFile(fs, 13, 64);
-                            fs.Close();
+                            using (FileStream fs = File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                            {
+                                adamCPM.LoadFile(fs, 13, 64);
+                            }
                             _cpmentries = new List<CPMDirectoryEntry>();
                             foreach (CPMDirectoryEntry direntry in adamCPM.Entries)
                             {
@@ -370,7 +375,7 @@ namespace ADAMIM
                     }
                     else
                     {
-                        adamdirsize = (adamDirectoryHeader.DIR_SIZE ^ 128);
+                        adamdirsize = (adamDirectoryHeader.DIR_SIZE & 0x7f);
 
                         if (adamdirsize > 3)
                         {
@@ -388,9 +393,10 @@ namespace ADAMIM
                         }
 
                         adamfloppy = new FloppyDisk(((uint)info.Length), (uint)adamdirsize);
-                        fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                        adamfloppy.LoadFile(fs);
-                        fs.Close();
+                        using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        {
+                            adamfloppy.LoadFile(fs);
+                        }
 
                         _entries = new List<DirectoryEntry>();
 
@@ -446,9 +452,10 @@ namespace ADAMIM
                         adamheader = null;
 
                     adamheader = new FloppyHeader((uint)info.Length);
-                    System.IO.FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    adamDirectoryHeader = adamheader.LoadFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        adamDirectoryHeader = adamheader.LoadFile(fs);
+                    }
 
                     for (int j = 0; j < 4; j++)
                     {
@@ -466,7 +473,7 @@ namespace ADAMIM
                         return retval;
                     }
 
-                    adamdirsize = (adamDirectoryHeader.DIR_SIZE ^ 128);
+                    adamdirsize = (adamDirectoryHeader.DIR_SIZE & 0x7f);
                     txtADAMDIRSIZE.Text = adamdirsize.ToString();
                     txtADAMVOLNAME.Text = adamDirectoryHeader.Name;
 
@@ -476,9 +483,10 @@ namespace ADAMIM
                     }
 
                     adamfloppy = new FloppyDisk(((uint)info.Length), (uint)adamdirsize);
-                    fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                    adamfloppy.LoadDDPFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                    {
+                        adamfloppy.LoadDDPFile(fs);
+                    }
 
                     _entries = new List<DirectoryEntry>();
 
@@ -529,12 +537,12 @@ namespace ADAMIM
                     adamheader = null;
 
                 adamheader = new FloppyHeader((uint)info.Length);
-                FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    adamDirectoryHeader = adamheader.LoadAgain(fs, partitiontable[currentpartition]);
+                }
 
-                adamDirectoryHeader = adamheader.LoadAgain(fs, partitiontable[currentpartition]);
-                fs.Close();
-
-                adamdirsize = (adamDirectoryHeader.DIR_SIZE ^ 128);
+                adamdirsize = (adamDirectoryHeader.DIR_SIZE & 0x7f);
 
                 if (adamdirsize > 8)
                 {
@@ -552,9 +560,10 @@ namespace ADAMIM
                 }
 
                 adamfloppy = new FloppyDisk(((uint)info.Length), (uint)adamdirsize);
-                fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                adamfloppy.LoadIMGFile(fs, partitiontable[currentpartition]);
-                fs.Close();
+                using (FileStream fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                {
+                    adamfloppy.LoadIMGFile(fs, partitiontable[currentpartition]);
+                }
 
                 _entries = new List<DirectoryEntry>();
 
@@ -605,12 +614,12 @@ namespace ADAMIM
                     localadamheader = null;
 
                 localadamheader = new FloppyHeader((uint)info.Length);
-                FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    localadamDirectoryHeader = localadamheader.LoadAgain(fs, localpartitiontable[currentlocalpartition]);
+                }
 
-                localadamDirectoryHeader = localadamheader.LoadAgain(fs, localpartitiontable[currentlocalpartition]);
-                fs.Close();
-
-                localadamdirsize = (localadamDirectoryHeader.DIR_SIZE ^ 128);
+                localadamdirsize = (localadamDirectoryHeader.DIR_SIZE & 0x7f);
 
                 if (localadamdirsize > 8)
                 {
@@ -629,10 +638,10 @@ namespace ADAMIM
                 }
 
                 localadamfloppy = new FloppyDisk(((uint)info.Length), (uint)localadamdirsize);
-                fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                localadamfloppy.LoadIMGFile(fs, localpartitiontable[currentlocalpartition]);
-
-                fs.Close();
+                using (FileStream fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                {
+                    localadamfloppy.LoadIMGFile(fs, localpartitiontable[currentlocalpartition]);
+                }
 
                 _entries = new List<DirectoryEntry>();
 
@@ -705,9 +714,10 @@ namespace ADAMIM
                     btnLocalNEXTVOL.Visibility = System.Windows.Visibility.Visible;
                     btnLocalPREVVOL.Visibility = System.Windows.Visibility.Visible;
 
-                    FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    fs.Read(inputarray, 0, (int)info.Length);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        fs.Read(inputarray, 0, (int)info.Length);
+                    }
                     currentlocalpartition = 0;
                     numlocalpartitions = 1;
                     localpartitiontable[0] = 1024;
@@ -732,11 +742,12 @@ namespace ADAMIM
                         localadamheader = null;
 
                     localadamheader = new FloppyHeader((uint)info.Length);
-                    fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    localadamDirectoryHeader = localadamheader.LoadFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        localadamDirectoryHeader = localadamheader.LoadFile(fs);
+                    }
 
-                    localadamdirsize = (localadamDirectoryHeader.DIR_SIZE ^ 128);
+                    localadamdirsize = (localadamDirectoryHeader.DIR_SIZE & 0x7f);
 
                     if (localadamdirsize > 8)
                     {
@@ -752,9 +763,10 @@ namespace ADAMIM
                         localadamfloppy = null;
 
                     localadamfloppy = new FloppyDisk(((uint)info.Length), (uint)localadamdirsize);
-                    fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                    localadamfloppy.LoadDDPFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                    {
+                        localadamfloppy.LoadDDPFile(fs);
+                    }
 
                     _entries = new List<DirectoryEntry>();
 
@@ -791,9 +803,10 @@ namespace ADAMIM
                 try
                 {
                     localadamheader = new FloppyHeader((uint)info.Length);
-                    FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    localadamDirectoryHeader = localadamheader.LoadFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        localadamDirectoryHeader = localadamheader.LoadFile(fs);
+                    }
 
                     for (int j = 0; j < 4; j++)
                     {
@@ -811,14 +824,15 @@ namespace ADAMIM
                         return;
                     }
 
-                    localadamdirsize = (localadamDirectoryHeader.DIR_SIZE ^ 128);
+                    localadamdirsize = (localadamDirectoryHeader.DIR_SIZE & 0x7f);
                     txtLocalDIRSIZE.Text = localadamdirsize.ToString();
                     txtLocalVOLNAME.Text = localadamDirectoryHeader.Name;
 
                     localadamfloppy = new FloppyDisk(((uint)info.Length), (uint)localadamdirsize);
-                    fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                    localadamfloppy.LoadFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                    {
+                        localadamfloppy.LoadFile(fs);
+                    }
 
                     _entries = new List<DirectoryEntry>();
 
@@ -854,9 +868,10 @@ namespace ADAMIM
                 try
                 {
                     localadamheader = new FloppyHeader((uint)info.Length);
-                    System.IO.FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    localadamDirectoryHeader = localadamheader.LoadFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        localadamDirectoryHeader = localadamheader.LoadFile(fs);
+                    }
 
                     for (int j = 0; j < 4; j++)
                     {
@@ -874,14 +889,15 @@ namespace ADAMIM
                         return;
                     }
 
-                    localadamdirsize = (localadamDirectoryHeader.DIR_SIZE ^ 128);
+                    localadamdirsize = (localadamDirectoryHeader.DIR_SIZE & 0x7f);
                     txtLocalDIRSIZE.Text = localadamdirsize.ToString();
                     txtLocalVOLNAME.Text = localadamDirectoryHeader.Name;
 
                     localadamfloppy = new FloppyDisk(((uint)info.Length), (uint)localadamdirsize);
-                    fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                    localadamfloppy.LoadDDPFile(fs);
-                    fs.Close();
+                    using (FileStream fs = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                    {
+                        localadamfloppy.LoadDDPFile(fs);
+                    }
 
                     _entries = new List<DirectoryEntry>();
 
@@ -1193,7 +1209,10 @@ namespace ADAMIM
                     FileStream fs = System.IO.File.OpenWrite(_localadamFile);
                     localadamfloppy.SaveFile(fs, localadamfloppy.dirsize, localadamddpordsk, localpartitiontable, currentlocalpartition);
                     fs.Close();
-                    GetLocalAdamFiles(_localadamFile);
+                    if (localadamddpordsk == 3)
+                        GetLocalIMGFile(_localadamFile);
+                    else
+                        GetLocalAdamFiles(_localadamFile);
                     System.Media.SystemSounds.Beep.Play();
                     txtError.Text = "Copied file: " + filename;
                 }
@@ -1408,7 +1427,7 @@ namespace ADAMIM
             {
                 // got a PC file.
                 filename = info.Name;
-                if (filename.Length > 12)
+                if (filename.Length > 10)
                     filename = filename.Substring(0, 10);
 
                 SelectFiletype dlg = new SelectFiletype();
@@ -2331,7 +2350,7 @@ namespace ADAMIM
                         txtError.Text = "ERROR: Out of range. Image has " + maxrange.ToString() + " blocks.";
                         return;
                     }
-                    if ((start + number - 1) > (adamfloppy.data.Length / 1024))
+                    if ((start + number) > (adamfloppy.data.Length / 1024))
                     {
                         System.Console.Beep();
                         txtError.Text = "ERROR: Out of range. Image has " + maxrange.ToString() + " blocks.";

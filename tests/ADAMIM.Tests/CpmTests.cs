@@ -110,6 +110,23 @@ namespace ADAMIM.Tests
         }
 
         [Fact]
+        public void CpmToPcOfAnEmptyFileGivesNoBytes()
+        {
+            // The entry that AddFile makes for a zero-length PC file
+            CPM_Disk disk = new CPM_Disk(Length, true);
+            byte[] bytes = new byte[32];
+            Encoding.ASCII.GetBytes("EMPTY   TXT").CopyTo(bytes, 1);
+            disk.Entries[0] = new CPMDirectoryEntry(bytes);
+            MemoryStream fs = new MemoryStream();
+            disk.SaveFile(fs);
+            CPM cpm = Open(fs.ToArray());
+
+            MemoryStream stream = new MemoryStream();
+            Assert.Same(cpm.Entries[0], cpm.GetFile("EMPTY", "TXT", stream));
+            Assert.Equal(0, stream.Length);
+        }
+
+        [Fact]
         public void CpmBlockCopyGivesPlainBlocks()
         {
             CPM cpm = Open(WithFile("GAME", "COM", Content(3072)));

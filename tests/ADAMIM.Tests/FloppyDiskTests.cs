@@ -29,7 +29,7 @@ namespace ADAMIM.Tests
         {
             DirectoryHeader header = new FloppyHeader((uint)image.Length).LoadFile(new MemoryStream(image));
             Assert.Equal(new byte[] { 0x55, 0xaa, 0x00, 0xff }, header.DIR_CHECK);
-            FloppyDisk floppy = new FloppyDisk((uint)image.Length, (uint)(header.DIR_SIZE ^ 128));
+            FloppyDisk floppy = new FloppyDisk((uint)image.Length, (uint)(header.DIR_SIZE & 0x7f));
             if (type == DSK)
                 floppy.LoadFile(new MemoryStream(image));
             else
@@ -134,7 +134,7 @@ namespace ADAMIM.Tests
             int[] partitiontable = { 1024, partitions[1] - 12 };
             DirectoryHeader header = new FloppyHeader((uint)image.Length).LoadAgain(new MemoryStream(image), partitiontable[1]);
             Assert.Equal("P1", header.Name);
-            FloppyDisk floppy = new FloppyDisk((uint)image.Length, (uint)(header.DIR_SIZE ^ 128));
+            FloppyDisk floppy = new FloppyDisk((uint)image.Length, (uint)(header.DIR_SIZE & 0x7f));
             floppy.LoadIMGFile(new MemoryStream(image), partitiontable[1]);
             Assert.Equal("BOOT", floppy.Directory.Entries[1].Name);
 
@@ -199,17 +199,18 @@ namespace ADAMIM.Tests
 
             // As btnRENAME_Click and btnATTRIBUTES_Click edit the entry
             DirectoryEntry entry = floppy.Directory.Entries.FirstOrDefault(x => x != null && x.Name == "FILE0A");
-            entry.Rename("NEWNAMEh");
+            entry.Rename("NEWNAME1234h");
             entry.DIR_ATTRIBUTES = DirectoryAttributes.UserFile | DirectoryAttributes.WriteProtected;
             entry.CREATION_DATE[0] = 0x99;
             floppy.ChangeAttributes(entry);
             floppy = Open(Save(floppy, DDP), DDP);
 
             DirectoryEntry saved = Assert.Single(Listed(floppy));
-            Assert.Equal("NEWNAMEh", saved.Name);
+            Assert.Equal("NEWNAME123h", saved.Name);
+            Assert.Equal(0x03, saved.DIR_NAME[11]);
             Assert.Equal(DirectoryAttributes.UserFile | DirectoryAttributes.WriteProtected, saved.DIR_ATTRIBUTES);
             Assert.Equal(0x99, saved.CREATION_DATE[0]);
-            Assert.Equal(Content(100, 0), floppy.GetAdamFile("NEWNAMEh"));
+            Assert.Equal(Content(100, 0), floppy.GetAdamFile("NEWNAME123h"));
         }
 
         [Fact]

@@ -109,12 +109,12 @@ namespace ADAMIM
         }
 
         public DirectoryEntry Rename(string newName){
-            if (newName.Length > 12) 
+            if (newName.TrimEnd('\x03').Length > 11)
             {
                 // Save the @ sign
                 newName = newName.Substring(0,10) + newName.Substring(newName.Length -1);
             }
-            if (!newName.EndsWith("\x03"))
+            if (!newName.EndsWith('\x03'))
             {   
                 newName = newName + "\x03";
             }
@@ -126,7 +126,7 @@ namespace ADAMIM
             int index = 0;
             foreach (byte b in newName.ToCharArray().Select((x) => (byte)x))
             {
-                if (index < 11) DIR_NAME[index++] = b;
+                if (index < 12) DIR_NAME[index++] = b;
             }
             return this;
         }
